@@ -120,8 +120,8 @@ namespace CMSystemUpdate
             if (regkey != null)
             {
                 // The cast throws if the value exists but is not a string; a missing value or key
-                // gives null or "".
-                ret = ( string)regkey.GetValue(strItem);
+                // gives "".
+                ret = ( string)regkey.GetValue(strItem, "");
                 regkey.Close();
             }
 
@@ -236,8 +236,10 @@ namespace CMSystemUpdate
 
                 start.Verb = (CheckOSVersion() ? "runas" : "");
 
-                Process proc = Process.Start(start);
-                proc.WaitForExit();
+                using (Process proc = Process.Start(start))
+                {
+                    proc.WaitForExit();
+                }
 
             }
             catch (Exception exp)
