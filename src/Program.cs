@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Microsoft.Win32;
 using System.Runtime.InteropServices;
 
 namespace CMSystemUpdate

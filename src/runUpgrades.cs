@@ -1,11 +1,7 @@
 using System;
-using System.Data;
-using System.Data.SqlTypes;
 using System.IO;
-using System.Linq;
 using System.Xml;
 using System.Diagnostics;
-using System.Security.Cryptography;
 using Microsoft.Win32;
 
 namespace CMSystemUpdate
@@ -196,10 +192,10 @@ namespace CMSystemUpdate
             {
                 string[] parts = version.Split(new char[] { '.' });
 
-                if (parts.Count<string>() > 0) int.TryParse(parts[0], out major);
-                if (parts.Count<string>() > 1) int.TryParse(parts[1], out minor);
-                if (parts.Count<string>() > 2) int.TryParse(parts[2], out release);
-                if (parts.Count<string>() > 3) int.TryParse(parts[3], out build);
+                if (parts.Length > 0) int.TryParse(parts[0], out major);
+                if (parts.Length > 1) int.TryParse(parts[1], out minor);
+                if (parts.Length > 2) int.TryParse(parts[2], out release);
+                if (parts.Length > 3) int.TryParse(parts[3], out build);
 
                 return String.Format("{0}.{1}.{2}.{3}", major, minor, release, build);
             }
