@@ -117,7 +117,7 @@ namespace CMSystemUpdate
             {
                 // The cast throws if the value exists but is not a string; a missing value or key
                 // gives "".
-                ret = ( string)regkey.GetValue(strItem, "");
+                ret = (string)regkey.GetValue(strItem, "");
                 regkey.Close();
             }
 
@@ -255,7 +255,7 @@ namespace CMSystemUpdate
             string file = "";
             string location = "";
             string minVersion = "";
-            string installFile = ""; ;
+            string installFile = "";
             string updateFile = "";
 
             int f_major, f_minor, f_release, f_build;
