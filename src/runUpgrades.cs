@@ -75,9 +75,9 @@ namespace CMSystemUpdate
         }
 
         //
-        // cat out a child note text
+        // get a child node's text
         //
-        private string getChildNoteText(XmlNode x)
+        private string getChildNodeText(XmlNode x)
         {
             try
             {
@@ -250,7 +250,7 @@ namespace CMSystemUpdate
         /// Builds one entry from child elements; a repeated element overwrites earlier values, and
         /// any exception makes the method return false.
         /// </summary>
-        private bool UpgradeSystem(XmlNode upgradeNote)
+        private bool UpgradeSystem(XmlNode upgradeNode)
         {
             string file = "";
             string location = "";
@@ -265,7 +265,7 @@ namespace CMSystemUpdate
 
             try
             {
-                foreach (XmlNode n in upgradeNote)
+                foreach (XmlNode n in upgradeNode)
                 {
                     switch (n.Name.ToLower())
                     {
